@@ -1,0 +1,58 @@
+using System.Runtime.InteropServices;
+using Aldetix.AuskeyManager.CryptoOps;
+
+namespace Aldetix.AuskeyManager.KeyStore
+{
+    [ComVisible(false)]
+    public class AldetixDeviceCredential : AldetixCredential
+    {
+        public string DeviceName { get; private set; }
+
+        internal AldetixDeviceCredential(string credentialType, string id, string abn, string devicename,
+            CredentialRequestParameters crp, AldetixProperties properties)
+            : base(credentialType, id, abn, crp, properties)
+        {
+            DeviceName = devicename;
+        }
+
+        internal override CredentialRequestParameters GenerateRequestParameters(PwdKdf password)
+        {
+            // A renewal request for a device credential is built from the device name and the ABN.
+            var request = RequestOperations.GenerateDeviceRequest(DeviceName, Abn, password);
+            return request;
+        }
+
+        internal override AldetixCredential Copy()
+        {
+            // The copy keeps the same certificate chain and private key, but passes null for the
+            // integrity value, so the copy starts without one.
+            var credentialParameters = new CredentialRequestParameters(P7C, P8, NotBefore, NotAfter, LegalName, SerialNumber, Sha1Fingerprint, null, CreationDate);
+            AldetixCredential copy = new AldetixDeviceCredential(CredentialType, Id, Abn, DeviceName, credentialParameters, Properties);
+            return copy;
+        }
+        
+        internal override AldetixCredential CopyWith(CredentialRequestParameters credentialParameters)
+        {
+            var newCredentialParameters = new CredentialRequestParameters(
+                credentialParameters.PublicCertificate,
+                credentialParameters.ProtectedPrivateKey,
+                credentialParameters.NotBefore,
+                credentialParameters.NotAfter,
+                string.IsNullOrEmpty(credentialParameters.LegalName) ? LegalName : credentialParameters.LegalName,
+                credentialParameters.SerialNumber,
+                credentialParameters.Sha1Fingerprint,
+                null,
+                credentialParameters.CreationDate);
+            AldetixCredential copy = new AldetixDeviceCredential(CredentialType, Id, Abn, DeviceName, newCredentialParameters, Properties);
+            return copy;
+        }
+
+        public override string ToString()
+        {
+            // The device name is appended after the base fields, using the same separator, so the
+            // output stays one separated list.
+            var credential = base.ToString() + "DeviceName=" + DeviceName + Seperator;
+            return credential;
+        }
+    }
+}

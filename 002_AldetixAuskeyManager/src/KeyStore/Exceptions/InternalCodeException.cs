@@ -1,0 +1,38 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Runtime.Serialization;
+using Aldetix.AuskeyManager.Shared;
+
+namespace Aldetix.AuskeyManager.KeyStore.Exceptions
+{
+    /// <summary>
+    /// Store error for an internal code failure, with a code and description tied to this type.
+    /// </summary>
+    [Serializable]
+    [ComVisible(false)]
+    public class InternalCodeException : KeyStoreException
+    {
+        /// <summary>
+        /// Resolved once for the type and shared by every instance.
+        /// </summary>
+        private static AldetixExceptionDetails details = new AldetixExceptionDetails(typeof(InternalCodeException));
+
+        /// <summary>
+        /// Uses an empty message and no inner exception.
+        /// </summary>
+        public InternalCodeException()
+            : this("", null)
+        { }
+        public InternalCodeException(string message)
+            : this(message, null)
+        { }
+        public InternalCodeException(string message, Exception innerException)
+            : base(details.Code, details.Description, message, innerException)
+        { }
+        /// <summary>
+        /// Deserialization constructor, needed because the type is Serializable.
+        /// </summary>
+        protected InternalCodeException(SerializationInfo info, StreamingContext context)
+            : base(info, context) { }
+    }
+}

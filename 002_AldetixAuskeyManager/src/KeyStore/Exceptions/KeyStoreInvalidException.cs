@@ -1,0 +1,38 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Runtime.Serialization;
+using Aldetix.AuskeyManager.Shared;
+
+namespace Aldetix.AuskeyManager.KeyStore.Exceptions
+{
+    /// <summary>
+    /// Store error for a key store whose content is not valid, with a code tied to this type.
+    /// </summary>
+    [Serializable]
+    [ComVisible(false)]
+    public class KeyStoreInvalidException : KeyStoreException
+    {
+        /// <summary>
+        /// Resolved once for the type and shared by every instance.
+        /// </summary>
+        private static AldetixExceptionDetails details = new AldetixExceptionDetails(typeof(KeyStoreInvalidException));
+
+        /// <summary>
+        /// Uses an empty message and no inner exception.
+        /// </summary>
+        public KeyStoreInvalidException()
+            : this("", null)
+        { }
+        public KeyStoreInvalidException(string message)
+            : this(message, null)
+        { }
+        public KeyStoreInvalidException(string message, Exception innerException)
+            : base(details.Code, details.Description, message, innerException)
+        { }
+        /// <summary>
+        /// Deserialization constructor, needed because the type is Serializable.
+        /// </summary>
+        protected KeyStoreInvalidException(SerializationInfo info, StreamingContext context)
+            : base(info, context) { }
+    }
+}

@@ -1,0 +1,45 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Runtime.Serialization;
+using Aldetix.AuskeyManager.Shared;
+
+namespace Aldetix.AuskeyManager.KeyStore.Exceptions
+{
+    /// <summary>
+    /// Renewal error for a step that requires renewal to have been called first. It keeps its own
+    /// code.
+    /// </summary>
+    [Serializable]
+    [ComVisible(false)]
+    public class RenewalNotCalledException : RenewalException
+    {
+        /// <summary>
+        /// This type's own details, which are passed up in place of the parent's.
+        /// </summary>
+        private static AldetixExceptionDetails details = new AldetixExceptionDetails(typeof(RenewalNotCalledException));
+
+        /// <summary>
+        /// Uses an empty message and no inner exception.
+        /// </summary>
+        public RenewalNotCalledException()
+            : this("", null)
+        { }
+
+        public RenewalNotCalledException(string message)
+            : this(message, null)
+        { }
+
+        /// <summary>
+        /// Goes through the parent's protected four-argument constructor.
+        /// </summary>
+        public RenewalNotCalledException(string message, Exception innerException)
+            : base(details.Code, details.Description, message, innerException)
+        { }
+        /// <summary>
+        /// Deserialization constructor, needed because the type is Serializable.
+        /// </summary>
+        protected RenewalNotCalledException(SerializationInfo info, StreamingContext context)
+            : base(info, context) { }
+
+    }
+}
