@@ -31,6 +31,12 @@ namespace Aldetix.SecurityTokenManager
 		static readonly Hashtable _tokenCache = new Hashtable();
 
 		/// <summary>
+		/// Joins the parts of a cache key; a NUL character cannot stand in XML, so no part that
+		/// reaches the STS holds it.
+		/// </summary>
+		private const string CacheKeySeparator = "\0";
+
+		/// <summary>
 		/// Constructor
 		/// </summary>
 		public SecurityTokenManager()
@@ -224,7 +230,7 @@ namespace Aldetix.SecurityTokenManager
 			SecurityToken token = ImplementingClass.Issue(appliesTo, additionalClaims, initiatingPartyCertificate);
             // This key must be built exactly as in getIdentityFromCache, or stored tokens will
             // never be found.
-            _tokenCache[appliesTo + additionalClaims + _stsImplementingClassName + initiatingPartyCertificate.Issuer + initiatingPartyCertificate.GetSerialNumberString()] = token;
+            _tokenCache[appliesTo + CacheKeySeparator + additionalClaims + CacheKeySeparator + _stsImplementingClassName + CacheKeySeparator + initiatingPartyCertificate.Issuer + CacheKeySeparator + initiatingPartyCertificate.GetSerialNumberString()] = token;
 			Logger.Exit(Logger.TraceVerbose);
 			return token;
 		}
@@ -239,9 +245,9 @@ namespace Aldetix.SecurityTokenManager
 		private SecurityToken getIdentityFromCache(String appliesTo, string additionalClaims, X509Certificate2 initiatingPartyCertificate)
 		{
 			Logger.Enter(Logger.TraceVerbose);
-			// Plain concatenation with no separator, so different parts can join into the same
-			// key; for example, "a"+"bc" and "ab"+"c" both give "abc".
-			String cacheKey = appliesTo + additionalClaims + _stsImplementingClassName + initiatingPartyCertificate.Issuer + initiatingPartyCertificate.GetSerialNumberString();
+			// The parts are joined with a separator that none of them can hold, so "a"+"bc" and
+			// "ab"+"c" give different keys.
+			String cacheKey = appliesTo + CacheKeySeparator + additionalClaims + CacheKeySeparator + _stsImplementingClassName + CacheKeySeparator + initiatingPartyCertificate.Issuer + CacheKeySeparator + initiatingPartyCertificate.GetSerialNumberString();
             Logger.Write("Looking for token with cacheKey " + cacheKey, Logger.TraceVerbose);
 
 			SecurityToken token = null;

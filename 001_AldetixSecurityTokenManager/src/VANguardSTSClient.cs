@@ -174,7 +174,7 @@ namespace Aldetix.SecurityTokenManager
                 AllowCookies = false,
             };
 
-            wsHttpBinding.Security.Message.ClientCredentialType = MessageCredentialType.IssuedToken;
+            wsHttpBinding.Security.Message.ClientCredentialType = MessageCredentialType.Certificate;
             wsHttpBinding.Security.Message.NegotiateServiceCredential = true;
             wsHttpBinding.Security.Message.AlgorithmSuite = _securityAlgorithmSuiteMethod;
             // Each Issue makes a single request, so no security context session is negotiated. The

@@ -282,7 +282,7 @@ namespace Aldetix.AuskeyManager.KeyStore
             lock (_syncRoot)
             {
                 // Only one renewal request is built per instance. After the first attempt this
-                // returns null, and the send step then passes null on as the request data.
+                // returns null, and the send step then sends nothing.
                 if (IsRenewalAttempted)
                 {
                     return null;
@@ -303,6 +303,11 @@ namespace Aldetix.AuskeyManager.KeyStore
 
         private string RenewSend(string requestData, AldetixRenewer renewer)
         {
+            // No request was built (not due, or already attempted), so nothing is sent.
+            if (requestData == null)
+            {
+                return null;
+            }
             renewer.SetProperties(Properties);
             var responseData = renewer.Process(requestData, RenewalUri());
             return responseData;
@@ -438,8 +443,8 @@ namespace Aldetix.AuskeyManager.KeyStore
 
         private string GenerateSendData(byte[] cmsB64)
         {
-            // The XML is built by plain string concatenation. Attribute and element values are
-            // inserted without escaping.
+            // The XML is built by string concatenation; Xmlattr and Xmlelt escape the values they
+            // insert.
             var sendData = "<ns:requests " + Xmlattr("xmlns:ns", "http://auth.sbr.gov.au/AutoRenew") + ">";
             sendData += XmlAppDetails();
             sendData += "<request " + XmlRequestAttributes(Id, CredentialType) + ">" + Xmlelt("cmsB64", Encoding.ASCII.GetString(cmsB64));
@@ -497,12 +502,12 @@ namespace Aldetix.AuskeyManager.KeyStore
 
         private static string Xmlattr(string name, string value)
         {
-            return " " + name + "=\"" + value + "\"";
+            return " " + name + "=\"" + SecurityElement.Escape(value) + "\"";
         }
 
         private static string Xmlelt(string name, string value)
         {
-            return "<" + name + ">" + value + "</" + name + ">";
+            return "<" + name + ">" + SecurityElement.Escape(value) + "</" + name + ">";
         }
 
         #endregion

@@ -163,7 +163,7 @@ namespace Aldetix.AuskeyManager.KeyStore {
             // Expired or not-yet-valid credentials are refused before any key derivation work is
             // done.
             if (!cr.IsCurrent()) {
-                throw new InvalidCredentialException(cr.Id);
+                throw new InvalidCredentialException(cr.Id, null);
             }
 
             PwdKdf thisKdf = Properties.CalculateKdf(password);

@@ -57,14 +57,6 @@ namespace Aldetix.AuskeyManager.KeyStore
         /// </summary>
         public static bool RenewalIncludeSoftwareInfo { get; set; }
 
-        /// <summary>
-        /// This is a place holder that will be used to avoid recreating the KDF using the same password another time.
-        /// 
-        /// Also, since code that doesn't authenticate may need to use the KDF (e.g. renewal), it's stored in here.
-        /// </summary>
-        [ThreadStatic]
-        private static PwdKdf _kdf;
-
         #endregion
 
         #region Fields
@@ -324,15 +316,12 @@ namespace Aldetix.AuskeyManager.KeyStore
         }
 
         /// <summary>
-        /// Calculate the KDF's thread static instance.
+        /// Calculate a KDF for the password, with the KeyStore's salt and PBE mode.
         /// </summary>
         /// <param name="password">Password to use</param>
         internal PwdKdf CalculateKdf(SecureString password)
         {
-            if (password == null) _kdf = null;
-            else if (_kdf == null) _kdf = new PwdKdf(password, KeyStoreSalt(), PbeMode);
-            else _kdf.PwdSet(password);
-            return _kdf;
+            return password == null ? null : new PwdKdf(password, KeyStoreSalt(), PbeMode);
         }
 
         /// <summary>
