@@ -3,25 +3,30 @@ using System.Configuration;
 using System.IO;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
+using KeystoreStandIn;
 using StsStandIn;
 using Xunit;
 
 namespace Aldetix.SecurityTokenManager.Tests
 {
     /// <summary>
-    /// Starts the STS stand-in on a free port, trusting a CA made here, and points the app config's
-    /// endpoint at it.
+    /// Starts the STS stand-in on a free port, trusting a CA made here and the keystore stand-in's
+    /// CA, and points the app config's endpoint at it.
     /// </summary>
     public sealed class StsFixture : IAsyncLifetime
     {
+        public string Folder { get; private set; }
         public X509Certificate2 Ca { get; private set; }
+        public CertificateAuthority KeystoreCa { get; private set; }
         public StsServer Sts { get; private set; }
 
         public async Task InitializeAsync()
         {
+            Folder = Path.Combine(Path.GetTempPath(), "aldetix-sts-tests-" + Guid.NewGuid().ToString("N"));
             Ca = Certificates.CreateCa("Test STS CA");
-            string caPem = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".pem");
-            File.WriteAllText(caPem, Ca.ExportCertificatePem());
+            KeystoreCa = CertificateAuthority.Open(Path.Combine(Folder, "keystore-ca"));
+            string caPem = Path.Combine(Folder, "trusted.pem");
+            File.WriteAllText(caPem, Ca.ExportCertificatePem() + "\n" + File.ReadAllText(KeystoreCa.CaPemPath));
             Sts = await StsServer.StartAsync(0, caPem);
             AppSettings.Set("aldetix.SecurityTokenManager.STS.endpoint", "https://localhost:" + Sts.Port + "/");
         }
@@ -29,6 +34,7 @@ namespace Aldetix.SecurityTokenManager.Tests
         public async Task DisposeAsync()
         {
             await Sts.DisposeAsync();
+            Directory.Delete(Folder, true);
         }
     }
 

@@ -15,7 +15,7 @@ if (args.Length == 3 && args[0] == "serve")
 {
     await using RenewalServer server = await RenewalServer.StartAsync(CertificateAuthority.Open(args[1]), int.Parse(args[2]));
     Console.WriteLine($"Renewal stand-in listening on http://127.0.0.1:{server.Port}/");
-    await Task.Delay(Timeout.Infinite);
+    await server.WaitForShutdownAsync();
     return 0;
 }
 Console.Error.WriteLine("usage: KeystoreStandIn issue <state-folder> <keystore-file> <password> <months> <abn> <legal-name> <given-names> <family-name> <person-id> <device-name>");

@@ -10,6 +10,7 @@ using System.Xml.Linq;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Org.BouncyCastle.Cms;
 using BcCertificate = Org.BouncyCastle.X509.X509Certificate;
@@ -51,6 +52,12 @@ namespace KeystoreStandIn
             await server._app.StartAsync();
             server.Port = new Uri(server._app.Urls.First()).Port;
             return server;
+        }
+
+        /// <summary>Completes when the process is asked to stop (Ctrl+C, SIGTERM).</summary>
+        public Task WaitForShutdownAsync()
+        {
+            return _app.WaitForShutdownAsync();
         }
 
         public async ValueTask DisposeAsync()

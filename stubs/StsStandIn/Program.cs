@@ -10,5 +10,5 @@ if (args.Length != 2)
 }
 await using StsServer server = await StsServer.StartAsync(int.Parse(args[0]), args[1]);
 Console.WriteLine($"STS stand-in listening on https://localhost:{server.Port}/");
-await Task.Delay(Timeout.Infinite);
+await server.WaitForShutdownAsync();
 return 0;
