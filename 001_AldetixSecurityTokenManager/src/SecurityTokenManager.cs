@@ -31,8 +31,9 @@ namespace Aldetix.SecurityTokenManager
 		static readonly Hashtable _tokenCache = new Hashtable();
 
 		/// <summary>
-		/// Joins the parts of a cache key; a NUL character cannot stand in XML, so no part that
-		/// reaches the STS holds it.
+		/// Joins the parts of a cache key. No part holds a NUL character: appliesTo and the claims
+		/// are sent in XML, where it cannot stand, and class names, issuer names and serial
+		/// numbers never hold one.
 		/// </summary>
 		private const string CacheKeySeparator = "\0";
 
