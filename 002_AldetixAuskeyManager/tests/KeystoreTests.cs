@@ -142,7 +142,10 @@ namespace Aldetix.AuskeyManager.Tests
             Assert.Equal(pbeMode != null, reopened.GetCredentials().All(c => c.IsPbe2()));
             Assert.True(reopened.IsCorrectPassword(changed, true));
             Assert.False(reopened.IsCorrectPassword(Password, true));
-            Assert.False(reopened.GetUserCredentials().Single().IsCorrectPassword(Wrong));
+            AldetixCredential user = reopened.GetUserCredentials().Single();
+            Assert.False(user.IsCorrectPassword(Wrong));
+            user.IsReadyForRenewal();
+            Assert.True(user.PrivateKey(changed, X509KeyStorageFlags.EphemeralKeySet).HasPrivateKey);
         }
 
         [Fact]
@@ -150,7 +153,8 @@ namespace Aldetix.AuskeyManager.Tests
         {
             SecureString targetPassword = KeystoreFixture.Secure("Target-Passw0rd");
             AldetixKeyStore target = KeystoreFixture.Open(_fixture.Issue(12, "Target-Passw0rd"));
-            AldetixCredential source = KeystoreFixture.Open(_fixture.Issue(12)).GetUserCredentials().Single();
+            AldetixKeyStore sourceKeystore = KeystoreFixture.Open(_fixture.Issue(12));
+            AldetixCredential source = sourceKeystore.GetUserCredentials().Single();
 
             AldetixCredential added = target.Add(targetPassword, source, Password, false);
 
@@ -158,7 +162,14 @@ namespace Aldetix.AuskeyManager.Tests
             Assert.Equal(3, target.Count());
             Assert.True(added.IsCorrectPassword(targetPassword));
             Assert.False(added.IsCorrectPassword(Password));
+            Assert.True(source.IsCorrectPassword(Password) && !source.IsCorrectPassword(targetPassword));
+            Assert.True(sourceKeystore.IsCorrectPassword(Password, true));
             Assert.Throws<CannotReplaceCredentialException>(() => target.Add(targetPassword, source, Password, false));
+
+            SecureString changed = KeystoreFixture.Secure("Changed-Passw0rd");
+            AldetixKeyStore pbe2Target = KeystoreFixture.Open(_fixture.Issue(12, "Target-Passw0rd"), new AldetixProperties { PbeMode = "sha256/aes256" });
+            pbe2Target.ChangePassword(targetPassword, changed);
+            Assert.True(pbe2Target.Add(changed, source, Password, true).IsCorrectPassword(changed));
         }
 
         [Fact]

@@ -27,7 +27,7 @@ namespace Aldetix.AuskeyManager.KeyStore
         #region protected\internal-methods
         internal abstract CredentialRequestParameters GenerateRequestParameters(PwdKdf password);
 
-        internal abstract AldetixCredential Copy();
+        internal abstract AldetixCredential Copy(AldetixProperties properties);
         internal abstract AldetixCredential CopyWith(CredentialRequestParameters credentialParameters);
         #endregion protected\internal-methods
 
@@ -436,9 +436,9 @@ namespace Aldetix.AuskeyManager.KeyStore
         private byte[] P12ByteArray(PwdKdf password)
         {
             CheckIsCorrectPassword(password);
-            // PKCS#12 export reuses the private key's own salt, and the password is checked first
-            // so a wrong one fails with IncorrectPasswordException.
-            return Util.MakePKCS12(P7C.ByteArray, P8, P8.Salt, password.Pwd);
+            // PKCS#12 export passes the keystore salt, under which a PBES2 key is encrypted. The
+            // password is checked first so a wrong one fails with IncorrectPasswordException.
+            return Util.MakePKCS12(P7C.ByteArray, P8, Properties.KeyStoreSalt(), password.Pwd);
         }
 
         private string GenerateSendData(byte[] cmsB64)

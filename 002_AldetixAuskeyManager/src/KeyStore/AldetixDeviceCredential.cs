@@ -22,12 +22,13 @@ namespace Aldetix.AuskeyManager.KeyStore
             return request;
         }
 
-        internal override AldetixCredential Copy()
+        internal override AldetixCredential Copy(AldetixProperties properties)
         {
-            // The copy keeps the same certificate chain and private key, but passes null for the
-            // integrity value, so the copy starts without one.
-            var credentialParameters = new CredentialRequestParameters(P7C, P8, NotBefore, NotAfter, LegalName, SerialNumber, Sha1Fingerprint, null, CreationDate);
-            AldetixCredential copy = new AldetixDeviceCredential(CredentialType, Id, Abn, DeviceName, credentialParameters, Properties);
+            // The copy keeps the same certificate chain and its own copy of the private key, takes
+            // the properties of the keystore it goes into, and passes null for the integrity value,
+            // so the copy starts without one.
+            var credentialParameters = new CredentialRequestParameters(P7C, new P8(P8.ByteArray, P8.Salt), NotBefore, NotAfter, LegalName, SerialNumber, Sha1Fingerprint, null, CreationDate);
+            AldetixCredential copy = new AldetixDeviceCredential(CredentialType, Id, Abn, DeviceName, credentialParameters, properties);
             return copy;
         }
         

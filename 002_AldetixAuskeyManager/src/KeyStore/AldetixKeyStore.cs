@@ -186,7 +186,7 @@ namespace Aldetix.AuskeyManager.KeyStore {
                         throw new IncorrectTargetPasswordException();
                     }
 
-                    newCrCopy = cr.Copy();
+                    newCrCopy = cr.Copy(Properties);
                     newCrCopy.ChangePassword(crKdf, thisKdf);
                     // Indexer assignment replaces an existing entry with the same Id when
                     // replaceIfFound allows it.

@@ -41,14 +41,14 @@ namespace Aldetix.AuskeyManager.KeyStore
         }
 
         /// <summary>
-        /// Makes a new credential with the same certificate, key, dates, legal name and
-        /// fingerprint. The eighth request parameter is always null in the copy, and the original
-        /// CreationDate is kept.
+        /// Makes a new credential with the same certificate, its own copy of the key, dates, legal
+        /// name and fingerprint, under the properties of the keystore it goes into. The eighth
+        /// request parameter is always null in the copy, and the original CreationDate is kept.
         /// </summary>
-        internal override AldetixCredential Copy()
+        internal override AldetixCredential Copy(AldetixProperties properties)
         {
-            CredentialRequestParameters param = new CredentialRequestParameters(P7C, P8, NotBefore, NotAfter, LegalName, SerialNumber, Sha1Fingerprint, null, CreationDate);
-            AldetixCredential copy = new AldetixUserCredential(CredentialType, Id, Abn, GivenNames, FamilyName, PersonId, param, Properties);
+            CredentialRequestParameters param = new CredentialRequestParameters(P7C, new P8(P8.ByteArray, P8.Salt), NotBefore, NotAfter, LegalName, SerialNumber, Sha1Fingerprint, null, CreationDate);
+            AldetixCredential copy = new AldetixUserCredential(CredentialType, Id, Abn, GivenNames, FamilyName, PersonId, param, properties);
             return copy;
         }
 
