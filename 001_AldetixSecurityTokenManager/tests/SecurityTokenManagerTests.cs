@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Serialization;
 using System.Security.Cryptography.X509Certificates;
 using System.ServiceModel;
 using System.Xml;
@@ -173,6 +175,15 @@ namespace Aldetix.SecurityTokenManager.Tests
 
             Assert.Equal("Expired Initiating Party Certificate.", e.Message);
             Assert.Equal(requests, _fixture.Sts.RequestCount);
+            // Built from a message only, it reports its own type and the trace where it was thrown,
+            // also once serialized and read back.
+            Assert.StartsWith(typeof(STMException).FullName + ": Expired", e.ToString());
+            Assert.Contains(nameof(VANguardSTSClient.Issue), e.StackTrace);
+            var serializer = new DataContractSerializer(typeof(STMException));
+            var stream = new MemoryStream();
+            serializer.WriteObject(stream, e);
+            stream.Position = 0;
+            Assert.Equal(e.ToString(), ((STMException)serializer.ReadObject(stream)).ToString());
         }
 
         [Fact]

@@ -1,7 +1,12 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Numerics;
 using System.Security;
+using System.Security.Cryptography.X509Certificates;
 using Aldetix.AuskeyManager.KeyStore;
 using Aldetix.AuskeyManager.KeyStore.Exceptions;
 using KeystoreStandIn;
@@ -38,6 +43,9 @@ namespace Aldetix.AuskeyManager.Tests
             KeystoreFixture.Save(keystore, path);
             AldetixCredential renewed = KeystoreFixture.Open(path).GetCredential(credential.Alias());
             Assert.NotEqual(credential.SerialNumber, renewed.SerialNumber);
+            X509Certificate2 certificate = renewed.UserCertificate().Certificate();
+            Assert.Equal(BigInteger.Parse("0" + certificate.SerialNumber, NumberStyles.HexNumber).ToString(), renewed.SerialNumber);
+            Assert.Equal(2048, certificate.GetRSAPublicKey().KeySize);
             Assert.NotEqual(credential.ProtectedPrivateKey, renewed.ProtectedPrivateKey);
             Assert.InRange(renewed.NotAfter, DateTime.Now.AddMonths(24).AddMinutes(-5), DateTime.Now.AddMonths(24));
             Assert.Equal("Smith & Sons Pty Ltd", renewed.LegalName);
@@ -88,6 +96,19 @@ namespace Aldetix.AuskeyManager.Tests
         }
 
         [Fact]
+        public void IgnoringCertificateErrorsTouchesOnlyTheRenewalsOwnRequests()
+        {
+            AldetixKeyStore keystore = KeystoreFixture.Open(_fixture.Issue(12),
+                new AldetixProperties { RenewalOverrideUri = _fixture.RenewalUri, IsIgnoringSslCertificateErrors = true });
+            var renewer = new WatchingRenewer();
+
+            Assert.True(keystore.GetUserCredentials().Single().Renew(Password, renewer));
+
+            Assert.Null(renewer.ProcessCallback);
+            Assert.NotNull(renewer.RequestCallback);
+        }
+
+        [Fact]
         public void RenewalGoesThroughTheConfiguredProxy()
         {
             // The renewal host does not resolve: only the proxy, here the stand-in itself, can answer.
@@ -103,6 +124,18 @@ namespace Aldetix.AuskeyManager.Tests
             Assert.True(keystore.GetUserCredentials().Single().Renew(Password));
 
             Assert.Equal(requests + 1, _fixture.Renewal.RequestCount);
+        }
+
+        /// <summary>Notes the certificate checks in place while its request is made.</summary>
+        private class WatchingRenewer : AldetixRenewerHttp
+        {
+            public RemoteCertificateValidationCallback ProcessCallback, RequestCallback;
+
+            protected override void SetRequestDetails(WebRequest request)
+            {
+                ProcessCallback = ServicePointManager.ServerCertificateValidationCallback;
+                RequestCallback = ((HttpWebRequest)request).ServerCertificateValidationCallback;
+            }
         }
     }
 }

@@ -55,10 +55,10 @@ namespace KeystoreStandIn
             return request;
         }
 
-        /// <summary>A random serial number that fits a positive long.</summary>
+        /// <summary>A random positive 16-byte serial number, as CAs commonly issue.</summary>
         static byte[] Serial()
         {
-            byte[] serial = RandomNumberGenerator.GetBytes(8);
+            byte[] serial = RandomNumberGenerator.GetBytes(16);
             serial[0] = (byte)(serial[0] % 0x7F + 1);
             return serial;
         }

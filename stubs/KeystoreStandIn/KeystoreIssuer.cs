@@ -57,7 +57,7 @@ namespace KeystoreStandIn
             EncryptedPrivateKeyInfo protectedKey = EncryptedPrivateKeyInfoFactory.CreateEncryptedPrivateKeyInfo(
                 PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc.Id, password.ToCharArray(), salt, 1024,
                 PrivateKeyInfo.GetInstance(key.ExportPkcs8PrivateKey()));
-            string serial = long.Parse(certificate.SerialNumber, System.Globalization.NumberStyles.HexNumber).ToString();
+            string serial = System.Numerics.BigInteger.Parse("0" + certificate.SerialNumber, System.Globalization.NumberStyles.HexNumber).ToString();
             return new credentialStoreCredentialsCredential
             {
                 id = type + serial,

@@ -28,7 +28,7 @@ namespace Aldetix.SecurityTokenManager.Exceptions {
     /// </returns>
     /// <filterpriority>1</filterpriority>
     public override IDictionary Data {
-      get { return underlyingException.Data; }
+      get { return underlyingException == this ? base.Data : underlyingException.Data; }
     }
     /// <summary>
     /// Returns the <see cref="T:System.Exception"/> that is the root cause of one or more subsequent exceptions.
@@ -42,7 +42,7 @@ namespace Aldetix.SecurityTokenManager.Exceptions {
     /// </returns>
     /// <filterpriority>1</filterpriority>
     public override Exception GetBaseException() {
-      return underlyingException.GetBaseException();
+      return underlyingException == this ? base.GetBaseException() : underlyingException.GetBaseException();
     }
     /// <summary>
     /// Sets the <see cref="T:System.Runtime.Serialization.SerializationInfo"/>
@@ -72,8 +72,8 @@ namespace Aldetix.SecurityTokenManager.Exceptions {
     /// <exception cref="T:System.ArgumentNullException">
     /// The value is set to null. </exception>
     public override string HelpLink {
-      get { return underlyingException.HelpLink; }
-      set { underlyingException.HelpLink = value; }
+      get { return underlyingException == this ? base.HelpLink : underlyingException.HelpLink; }
+      set { if (underlyingException == this) base.HelpLink = value; else underlyingException.HelpLink = value; }
     }
     /// <summary>
     /// 
@@ -84,7 +84,7 @@ namespace Aldetix.SecurityTokenManager.Exceptions {
     /// A string that describes the immediate frames of the call stack.
     /// </returns>
     public override string StackTrace {
-      get { return underlyingException.StackTrace; }
+      get { return underlyingException == this ? base.StackTrace : underlyingException.StackTrace; }
     }
     /// <summary>
     /// 
@@ -97,8 +97,8 @@ namespace Aldetix.SecurityTokenManager.Exceptions {
     /// <exception cref="T:System.ArgumentNullException">
     /// The value is set to null. </exception>
     public override string Source {
-      get { return underlyingException.Source; }
-      set { underlyingException.Source = value; }
+      get { return underlyingException == this ? base.Source : underlyingException.Source; }
+      set { if (underlyingException == this) base.Source = value; else underlyingException.Source = value; }
     }
     /// <summary>
     /// 
@@ -109,19 +109,21 @@ namespace Aldetix.SecurityTokenManager.Exceptions {
     /// A string of the immediate frames on the call stack.
     /// </returns>
     public override string ToString() {
-      return underlyingException.ToString();
+      return underlyingException == this ? base.ToString() : underlyingException.ToString();
     }
     /// <summary>
     /// Each constructor must set the underlying exception, because Data, StackTrace, Source,
-    /// HelpLink and ToString all read it and would throw when it is null.
+    /// HelpLink and ToString all read it and would throw when it is null. Without an inner
+    /// exception the exception proxies itself: those members then read its own base members, so
+    /// they report where it was thrown.
     /// </summary>
     internal STMException()
       : base() {
-      underlyingException = new Exception();
+      underlyingException = this;
     }
     internal STMException(string message)
       : base(message) {
-      underlyingException = new Exception(message);
+      underlyingException = this;
     }
     /// <summary>
     /// The wrapped exception becomes the proxy, so StackTrace, Data and ToString report the inner
@@ -141,9 +143,8 @@ namespace Aldetix.SecurityTokenManager.Exceptions {
         underlyingException = InnerException;
       }
       else {
-        // Only the overridden members that read their own base fields are safe here; StackTrace,
-        // Data, HelpLink and Source reach the underlying exception through virtual calls and would
-        // recurse forever.
+        // The overridden members then read their own base members, as for an exception built
+        // without an inner one.
         underlyingException = this;
       }
     }

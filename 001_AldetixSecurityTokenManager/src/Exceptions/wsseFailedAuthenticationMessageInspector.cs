@@ -78,7 +78,7 @@ namespace Aldetix.SecurityTokenManager.Exceptions {
               }
               else {
                 // We now know that this is one of the faults that we are expecting and contains a STSFault in the details.           
-                string detailName = mf.GetReaderAtDetailContents().Name;
+                string detailName = mf.GetReaderAtDetailContents().LocalName;
                 // The detail is matched by local name only; this agrees with the data contract
                 // name of BusinessContext.
                 if (detailName == "STSFault") {

@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Numerics;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -13,7 +14,7 @@ namespace Aldetix.AuskeyManager.CryptoOps
     /// </summary>
     internal class CredentialRequestResponseData
     {
-        private static readonly Regex XmlId = new Regex("<response .*id=\"(.*)\".*>");
+        private static readonly Regex XmlId = new Regex("<response .*id=\"([^\"]*)\".*>");
         private static readonly Regex XmlPbe = new Regex("<response .*pbe=\"(.*)\">");
         private static readonly Regex XmlP7C = new Regex("<p7cB64>(.*)</p7cB64>");
         private static readonly Regex XmlLegalName = new Regex("<legalName>(.*)</legalName>");
@@ -96,7 +97,7 @@ namespace Aldetix.AuskeyManager.CryptoOps
             NotBefore = x.NotBefore;
             NotAfter = x.NotAfter;
             SerialNumber =
-                long.Parse(x.SerialNumber, NumberStyles.HexNumber, CultureInfo.InvariantCulture).ToString(
+                BigInteger.Parse("0" + x.SerialNumber, NumberStyles.HexNumber, CultureInfo.InvariantCulture).ToString(
                     CultureInfo.InvariantCulture);
             return true;
         }
@@ -120,7 +121,7 @@ namespace Aldetix.AuskeyManager.CryptoOps
                        "Id=" + Id + Seperator + "PbeMode=" + Pbe + Seperator +
                        "LegalName=" + LegalName + Seperator + "Alias=" + Alias + Seperator +
                        "NotBefore=" + NotBefore + Seperator + "NotAfter=" + NotAfter + Seperator +
-                       "Sha1Fingerprint=" + Sha1Fingerprint + Seperator +
+                       "Sha1Fingerprint=" + (Sha1Fingerprint == null ? null : Hex.ToHexString(Sha1Fingerprint)) + Seperator +
                        "SerialNumber=" + SerialNumber + Seperator;
             return s;
         }

@@ -23,7 +23,7 @@ namespace Aldetix.AuskeyManager.CryptoOps
     static class RequestOperations
     {
         /// <summary>
-        /// Each call makes a new 1024-bit RSA pair from a fresh SecureRandom; keys are never reused
+        /// Each call makes a new 2048-bit RSA pair from a fresh SecureRandom; keys are never reused
         /// between requests.
         /// </summary>
         private static AsymmetricCipherKeyPair GenerateKeys()
@@ -32,7 +32,7 @@ namespace Aldetix.AuskeyManager.CryptoOps
 
             var random = new SecureRandom();
 
-            var keyGenerationParameters = new KeyGenerationParameters(random, 1024);
+            var keyGenerationParameters = new KeyGenerationParameters(random, 2048);
 
             rsaKeyPairGenerator.Init(keyGenerationParameters);
 

@@ -146,7 +146,7 @@ namespace Aldetix.AuskeyManager.KeyStore
             }
             set
             {
-                if (value.Contains(@"keyrenewal.example")) throw new ArgumentException(@"You are not allowed to set the SetRenewalOverrideUri to a production value");
+                if (value != null && value.Contains(@"keyrenewal.example")) throw new ArgumentException(@"You are not allowed to set the SetRenewalOverrideUri to a production value");
                 _renewalOverrideUri = value;
             }
         }
@@ -286,7 +286,7 @@ namespace Aldetix.AuskeyManager.KeyStore
         /// <returns> Absolute path to portable media keystore.</returns>
         private string SearchPortableMediaDevice()
         {
-            if (Path.IsPathRooted(PortableMediaPath)) return null;
+            if (PortableMediaPath == null || Path.IsPathRooted(PortableMediaPath)) return null;
             var normalisedPortableMediaPath = Path.Combine(@"\", PortableMediaPath);
             Log.Debug(CultureInfo.CurrentCulture, m => m("Looking for {0}", normalisedPortableMediaPath));
 

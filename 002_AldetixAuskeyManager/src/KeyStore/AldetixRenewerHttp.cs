@@ -129,6 +129,7 @@ namespace Aldetix.AuskeyManager.KeyStore
                 httpWebRequest.ServicePoint.Expect100Continue = false;
                 httpWebRequest.KeepAlive = true;
                 httpWebRequest.AllowAutoRedirect = true;
+                httpWebRequest.ServerCertificateValidationCallback = _serverCertificateValidationCallback;
             }
 
             request.UseDefaultCredentials = true;
@@ -247,11 +248,11 @@ namespace Aldetix.AuskeyManager.KeyStore
         }
 
         /// <summary>
-        /// Modify the callback details.
+        /// Modify the callback details. The callback is set on this renewer's requests only.
         /// </summary>
         protected virtual void SetServerCertificateValidationCallback()
         {
-            ServicePointManager.ServerCertificateValidationCallback = SslValidateRemoteCertificate;
+            _serverCertificateValidationCallback = SslValidateRemoteCertificate;
         }
 
         /// <summary>
@@ -275,7 +276,6 @@ namespace Aldetix.AuskeyManager.KeyStore
             string url;
             if (_sslIgnoreCertificateErrors)
             {
-                _serverCertificateValidationCallback = ServicePointManager.ServerCertificateValidationCallback;
                 SetServerCertificateValidationCallback();
             }
             try
@@ -284,7 +284,7 @@ namespace Aldetix.AuskeyManager.KeyStore
             }
 			finally
             {
-                if (_sslIgnoreCertificateErrors) ServicePointManager.ServerCertificateValidationCallback = _serverCertificateValidationCallback;
+                if (_sslIgnoreCertificateErrors) _serverCertificateValidationCallback = null;
             }
             return url;
         }

@@ -90,7 +90,9 @@ namespace Aldetix.AuskeyManager.Shared
         {
             if (!disposed)
             {
-                if (!IsActive)
+                // The finalizer runs on its own thread, where the exit line and the thread-static
+                // depth do not belong, so only an explicit Dispose writes it.
+                if (!IsActive || !disposing)
                 {
                     return;
                 }
