@@ -89,7 +89,7 @@ namespace Aldetix.AuskeyManager.CryptoOps
         /// </summary>
         public override string ToString()
         {
-            string s = "Salt=" + ProtectedPrivateKey.Salt + Seperator + "LegalName=" + LegalName + Seperator +
+            string s = "Salt=" + (ProtectedPrivateKey == null ? null : ProtectedPrivateKey.Salt) + Seperator + "LegalName=" + LegalName + Seperator +
                        "NotBefore=" + NotBefore + Seperator + "NotAfter=" + NotAfter + Seperator +
                        "SerialNumber=" + SerialNumber + Seperator +
                        "CreationDate=" + CreationDate + Seperator;

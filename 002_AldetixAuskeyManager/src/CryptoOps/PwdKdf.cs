@@ -77,6 +77,7 @@ namespace Aldetix.AuskeyManager.CryptoOps
         public void PwdSet(SecureString pwd)
         {
             _pwd = pwd;
+            _kdf = null;
         }
     }
 }

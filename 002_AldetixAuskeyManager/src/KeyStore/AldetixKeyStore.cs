@@ -23,10 +23,11 @@ namespace Aldetix.AuskeyManager.KeyStore {
         private static bool _logOnException = true; // Logs on any exceptions
 
         /// <summary>
-        /// Passed to the common method wrapper; the public methods that change state take _syncRoot
-        /// themselves instead.
+        /// Passed to the common method wrapper, so the reads made through it (GetCredential,
+        /// IsCorrectPassword) take _syncRoot as the methods that change state do. The lock is
+        /// re-entrant, so Add and ChangePassword may take it again inside.
         /// </summary>
-        private const bool Locking = false;
+        private const bool Locking = true;
 
         private readonly AldetixCommonMethod _commonMethod;
         private AldetixKeyStoreSerializer _formatter;
@@ -222,7 +223,8 @@ namespace Aldetix.AuskeyManager.KeyStore {
         /// Modified if the set of entries changed or any single credential reports its own change.
         /// </summary>
         public bool IsModified() {
-            return _isKsModified || _credentials.Values.Any(item => item.IsModified());
+            lock (_syncRoot)
+                return _isKsModified || _credentials.Values.Any(item => item.IsModified());
         }
 
         public int Count() {
@@ -276,9 +278,10 @@ namespace Aldetix.AuskeyManager.KeyStore {
             StringBuilder stringBuilder = new StringBuilder();
             // Each alias is followed by a comma, including the last. An empty store gives an empty
             // string.
-            foreach (string alias in _credentials.Keys) {
-                stringBuilder.Append(alias + ",");
-            }
+            lock (_syncRoot)
+                foreach (string alias in _credentials.Keys) {
+                    stringBuilder.Append(alias + ",");
+                }
             return stringBuilder.ToString();
         }
 
