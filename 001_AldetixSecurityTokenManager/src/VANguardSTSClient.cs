@@ -236,8 +236,7 @@ namespace Aldetix.SecurityTokenManager
                     }
                     // The SOAP fault code decides which STMFaultException subtype the caller
                     // receives.
-                    STMFaultException sfe = createSTMFaultException(ex);
-                    throw sfe;
+                    throw createSTMFaultException(ex);
                 }
                 catch (MessageSecurityException ex)
                 {
@@ -254,8 +253,7 @@ namespace Aldetix.SecurityTokenManager
                     // that case it is unwrapped so the caller still gets the fault-specific type.
                     if (ex.InnerException is FaultException)
                     {
-                        STMFaultException sfe = createSTMFaultException(ex.InnerException as FaultException);
-                        throw sfe;
+                        throw createSTMFaultException(ex.InnerException as FaultException);
                     }
                     else
                     { throw new STMException("Message Security Exception occurred calling VANguard STS", ex); }
@@ -273,8 +271,7 @@ namespace Aldetix.SecurityTokenManager
                     }
                     if (ex.InnerException is FaultException)
                     {
-                        STMFaultException sfe = createSTMFaultException(ex.InnerException as FaultException);
-                        throw sfe;
+                        throw createSTMFaultException(ex.InnerException as FaultException);
                     }
                     else
                     { throw new STMCommunicationException("Communication Exception occurred connecting to VANguard STS", ex); }
@@ -450,7 +447,7 @@ namespace Aldetix.SecurityTokenManager
 
             ele = owner.CreateElement("wst", "KeySize", wstNS);
             // The string is sent as-is and is not checked here. The configured default is "512".
-            ele.InnerText = _keySize.ToString();
+            ele.InnerText = _keySize;
             elements.Add(ele);
 
             if (!string.IsNullOrEmpty(additionalClaims))

@@ -170,7 +170,7 @@ namespace Aldetix.SecurityTokenManager.Exceptions {
       : base(message, inner)
     {
       // The inner fault must not be null, since CreateMessageFault is called on it directly.
-      soapFault = inner as FaultException;
+      soapFault = inner;
       messageFault = soapFault.CreateMessageFault();
       hasMessageFault = (messageFault != null);
       // The hierarchy has to be built after messageFault is set, because faultCode reads it.

@@ -32,21 +32,20 @@ namespace Aldetix.SecurityTokenManager.Exceptions {
       Logger.Enter(Logger.TraceInfo);
       Logger.Write("wsseFailedAuthenticationMessageInspector", Logger.TraceVerbose);
       if (reply.IsFault) {
-        bool soap11;
+        bool mayBeSecurityFault;
         FaultCode fc;
         // Reading the fault consumes the message, so a buffered copy is kept; every path that does
         // not throw rebuilds the reply from it.
         MessageBuffer buffer = reply.CreateBufferedCopy(Int32.MaxValue);
-        Message tmpMessage = buffer.CreateMessage();
-        MessageFault mf = MessageFault.CreateFault(tmpMessage, this.clientRuntime.MaxFaultSize);
+        MessageFault mf = MessageFault.CreateFault(buffer.CreateMessage(), this.clientRuntime.MaxFaultSize);
         // In SOAP 1.1 the WS-Security code is the top-level code. In SOAP 1.2 it is the subcode
         // under Sender, so a non-Sender 1.2 fault is never matched.
         if (reply.Version.Envelope == EnvelopeVersion.Soap11) {
-          soap11 = true;
+          mayBeSecurityFault = true;
           fc = mf.Code;
         }
         else {
-          soap11 = mf.Code.IsSenderFault;
+          mayBeSecurityFault = mf.Code.IsSenderFault;
           fc = mf.Code.SubCode;
         }
         // A missing subcode or namespace cannot be a WS-Security fault, so the original reply is
@@ -59,7 +58,7 @@ namespace Aldetix.SecurityTokenManager.Exceptions {
           reply = buffer.CreateMessage();
           return;
         }
-        if (soap11 == true) {
+        if (mayBeSecurityFault) {
           // The security specification version that we are looking for in the namespace.
           // This could change in the future, in which case we will have to modify this code
           // to include additional namespaces.
@@ -82,9 +81,9 @@ namespace Aldetix.SecurityTokenManager.Exceptions {
                 // The detail is matched by local name only; this agrees with the data contract
                 // name of BusinessContext.
                 if (detailName == "STSFault") {
-                  BusinessContext dummy = mf.GetDetail<BusinessContext>();
+                  BusinessContext businessContext = mf.GetDetail<BusinessContext>();
                   // A typed fault lets callers read the business context from the FaultException.
-                  fe = new FaultException<BusinessContext>(dummy, mf.Reason, mf.Code, faultAction);
+                  fe = new FaultException<BusinessContext>(businessContext, mf.Reason, mf.Code, faultAction);
                 }
                 else {
                   fe = new FaultException(mf, faultAction);
