@@ -88,7 +88,7 @@ namespace Aldetix.AuskeyManager.KeyStore
             }
         }
 
-        private void SetRequestProxy_(WebRequest request)
+        private void SetRequestProxy(WebRequest request)
         {
             // Manually setting up the proxy host and port to use
             if (Properties.IsProxyEnabled)
@@ -116,7 +116,7 @@ namespace Aldetix.AuskeyManager.KeyStore
             }
         }
 
-        private WebRequest CreateRequest_(string endPoint)
+        private WebRequest CreateRequest(string endPoint)
         {
             var request = WebRequest.Create(endPoint);
 			request.Timeout = 1000*Properties.RenewalTimeoutSeconds;
@@ -136,7 +136,7 @@ namespace Aldetix.AuskeyManager.KeyStore
             SetRequestDetails(request);
 
 
-			SetRequestProxy_(request);
+			SetRequestProxy(request);
             Log.Info(CultureInfo.CurrentCulture, m => m(@"Using default credentials = " + request.UseDefaultCredentials.ToString()));
 			if (request.Proxy != null)
 			{
@@ -150,14 +150,14 @@ namespace Aldetix.AuskeyManager.KeyStore
 			return request;
         }
 
-        private WebRequest PrepareRequest_(string endPoint, byte[] byteArray, ICredentials credentials)
+        private WebRequest PrepareRequest(string endPoint, byte[] byteArray, ICredentials credentials)
         {
             Log.Info(CultureInfo.CurrentCulture, m => m(endPoint));
 
             WebRequest request = null;
             try
             {
-                request = CreateRequest_(endPoint);
+                request = CreateRequest(endPoint);
                 if (request.Proxy != null && credentials != null)
                 {
                     Log.Debug(CultureInfo.CurrentCulture, m => m(@"Explicitly setting credentials."));
@@ -183,7 +183,7 @@ namespace Aldetix.AuskeyManager.KeyStore
             WebRequest request;
             try
             {
-                request = PrepareRequest_(endPoint, byteArray, credentials);
+                request = PrepareRequest(endPoint, byteArray, credentials);
                 response = request.GetResponse();
             }
             catch (WebException e)
@@ -243,8 +243,7 @@ namespace Aldetix.AuskeyManager.KeyStore
             var response = CreateRequestAndGetResponse(endPoint, byteArray, credentials, true);
             response = response ?? RetryRequestAndGetResponse(endPoint, byteArray);
             response = response ?? CreateRequestAndGetResponse(endPoint, byteArray, credentials, false);
-            var responseData = GetResponseData(response);
-            return responseData;
+            return GetResponseData(response);
         }
 
         /// <summary>
@@ -273,20 +272,20 @@ namespace Aldetix.AuskeyManager.KeyStore
         {
             _sslIgnoreCertificateErrors = Properties.IsIgnoringSslCertificateErrors;
 
-            string url;
+            string responseData;
             if (_sslIgnoreCertificateErrors)
             {
                 SetServerCertificateValidationCallback();
             }
             try
 			{
-                url = string.IsNullOrEmpty(uri) ? null : MakeRequest(uri, Encoding.UTF8.GetBytes(data));
+                responseData = string.IsNullOrEmpty(uri) ? null : MakeRequest(uri, Encoding.UTF8.GetBytes(data));
             }
 			finally
             {
                 if (_sslIgnoreCertificateErrors) _serverCertificateValidationCallback = null;
             }
-            return url;
+            return responseData;
         }
     }
 }
