@@ -55,8 +55,7 @@ namespace Aldetix.AuskeyManager.KeyStore
         private string GetXmlValue(XmlNode pnode, string xpath)
         {
             // Null is passed as the default, so an absent attribute or element yields null.
-            string s = CommonUtil.GetXmlValue(_doc, _ns, pnode, xpath, null);
-            return s;
+            return CommonUtil.GetXmlValue(_doc, _ns, pnode, xpath, null);
         }
 
         private void Read(Stream stream, string profileId)

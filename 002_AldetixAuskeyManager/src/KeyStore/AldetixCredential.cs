@@ -110,8 +110,7 @@ namespace Aldetix.AuskeyManager.KeyStore
 
         public string PrivateKeyAsPem()
         {
-            var privateKey = Util.DumpAsPemEpk(P8.ByteArray);
-            return privateKey;
+            return Util.DumpAsPemEpk(P8.ByteArray);
         }
 
         public override string ToString()
@@ -160,15 +159,12 @@ namespace Aldetix.AuskeyManager.KeyStore
         public bool IsCurrent()
         {
             var now = DateTime.Now;
-            var isCurrent = now >= NotBefore && now <= NotAfter;
-            return isCurrent;
+            return now >= NotBefore && now <= NotAfter;
         }
 
         public bool IsExpired()
         {
-            var now = DateTime.Now;
-            var isExpired = now >= NotAfter;
-            return isExpired;
+            return DateTime.Now >= NotAfter;
         }
 
         internal void IsIntegrityValid(bool value) { _isIntegrityValid = value; }
@@ -213,8 +209,7 @@ namespace Aldetix.AuskeyManager.KeyStore
 
         public void CheckIsCorrectPassword(SecureString password)
         {
-            var incorrect = !IsCorrectPassword(password);
-            if (incorrect)
+            if (!IsCorrectPassword(password))
             {
                 throw new IncorrectPasswordException("Caused by " + Id + ". ");
             }
@@ -309,8 +304,7 @@ namespace Aldetix.AuskeyManager.KeyStore
                 return null;
             }
             renewer.SetProperties(Properties);
-            var responseData = renewer.Process(requestData, RenewalUri());
-            return responseData;
+            return renewer.Process(requestData, RenewalUri());
         }
 
         private bool RenewFinalise(string responseData)
@@ -359,20 +353,20 @@ namespace Aldetix.AuskeyManager.KeyStore
         {
             if (password == null) { throw new ArgumentNullException(); }
             var pwdKdf = Properties.CalculateKdf(password);
-            bool reset;
+            bool isRenewed;
             try
             {
                 var requestData = RenewCreate(pwdKdf);
                 var responseData = RenewSend(requestData, renewer);
                 // The three steps run in order: build the request under the lock, send it outside
                 // the lock, then attach the response.
-                reset = RenewFinalise(responseData);
+                isRenewed = RenewFinalise(responseData);
             }
             finally
             {
                 pwdKdf.PwdSet(null);
             }
-            return reset;
+            return isRenewed;
         }
 
         public bool Renew(SecureString password)
@@ -406,8 +400,7 @@ namespace Aldetix.AuskeyManager.KeyStore
         {
             get
             {
-                var salt = P8.Salt;
-                return salt;
+                return P8.Salt;
             }
         }
 
@@ -417,8 +410,7 @@ namespace Aldetix.AuskeyManager.KeyStore
         {
             get
             {
-                var seperator = ";";
-                return seperator;
+                return ";";
             }
         }
         #endregion
@@ -426,8 +418,7 @@ namespace Aldetix.AuskeyManager.KeyStore
         #region private
         private void CheckIsCorrectPassword(PwdKdf password)
         {
-            var incorrect = !IsCorrectPassword(password);
-            if (incorrect)
+            if (!IsCorrectPassword(password))
             {
                 throw new IncorrectPasswordException("Caused by " + Id + ". ");
             }
@@ -496,8 +487,7 @@ namespace Aldetix.AuskeyManager.KeyStore
 
         private static string XmlRequestAttributes(string id, string credentialType)
         {
-            var value = Xmlattr("id", id) + Xmlattr("credentialType", credentialType);
-            return value;
+            return Xmlattr("id", id) + Xmlattr("credentialType", credentialType);
         }
 
         private static string Xmlattr(string name, string value)

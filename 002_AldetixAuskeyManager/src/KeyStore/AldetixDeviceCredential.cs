@@ -8,18 +8,17 @@ namespace Aldetix.AuskeyManager.KeyStore
     {
         public string DeviceName { get; private set; }
 
-        internal AldetixDeviceCredential(string credentialType, string id, string abn, string devicename,
-            CredentialRequestParameters crp, AldetixProperties properties)
-            : base(credentialType, id, abn, crp, properties)
+        internal AldetixDeviceCredential(string credentialType, string id, string abn, string deviceName,
+            CredentialRequestParameters credentialParameters, AldetixProperties properties)
+            : base(credentialType, id, abn, credentialParameters, properties)
         {
-            DeviceName = devicename;
+            DeviceName = deviceName;
         }
 
         internal override CredentialRequestParameters GenerateRequestParameters(PwdKdf password)
         {
             // A renewal request for a device credential is built from the device name and the ABN.
-            var request = RequestOperations.GenerateDeviceRequest(DeviceName, Abn, password);
-            return request;
+            return RequestOperations.GenerateDeviceRequest(DeviceName, Abn, password);
         }
 
         internal override AldetixCredential Copy(AldetixProperties properties)
@@ -28,8 +27,7 @@ namespace Aldetix.AuskeyManager.KeyStore
             // the properties of the keystore it goes into, and passes null for the integrity value,
             // so the copy starts without one.
             var credentialParameters = new CredentialRequestParameters(P7C, new P8(P8.ByteArray, P8.Salt), NotBefore, NotAfter, LegalName, SerialNumber, Sha1Fingerprint, null, CreationDate);
-            AldetixCredential copy = new AldetixDeviceCredential(CredentialType, Id, Abn, DeviceName, credentialParameters, properties);
-            return copy;
+            return new AldetixDeviceCredential(CredentialType, Id, Abn, DeviceName, credentialParameters, properties);
         }
         
         internal override AldetixCredential CopyWith(CredentialRequestParameters credentialParameters)
@@ -44,16 +42,14 @@ namespace Aldetix.AuskeyManager.KeyStore
                 credentialParameters.Sha1Fingerprint,
                 null,
                 credentialParameters.CreationDate);
-            AldetixCredential copy = new AldetixDeviceCredential(CredentialType, Id, Abn, DeviceName, newCredentialParameters, Properties);
-            return copy;
+            return new AldetixDeviceCredential(CredentialType, Id, Abn, DeviceName, newCredentialParameters, Properties);
         }
 
         public override string ToString()
         {
             // The device name is appended after the base fields, using the same separator, so the
             // output stays one separated list.
-            var credential = base.ToString() + "DeviceName=" + DeviceName + Seperator;
-            return credential;
+            return base.ToString() + "DeviceName=" + DeviceName + Seperator;
         }
     }
 }

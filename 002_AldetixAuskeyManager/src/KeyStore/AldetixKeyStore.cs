@@ -145,11 +145,11 @@ namespace Aldetix.AuskeyManager.KeyStore {
         }
 
         private AldetixCredential GetCredentialImpl(string alias) {
-            AldetixCredential tmp;
-            if (!_credentials.TryGetValue(alias, out tmp)) {
+            AldetixCredential credential;
+            if (!_credentials.TryGetValue(alias, out credential)) {
                 throw new NoSuchAliasException(alias);
             }
-            return tmp;
+            return credential;
         }
 
         /// <summary>
@@ -241,21 +241,21 @@ namespace Aldetix.AuskeyManager.KeyStore {
             if (password == null) {
                 throw new ArgumentNullException("password");
             }
-            bool b;
+            bool isCorrect;
             using (TracerM.GetInstance())
-                b = _commonMethod.Method(IsCorrectPasswordImpl, password, allCredentials);
+                isCorrect = _commonMethod.Method(IsCorrectPasswordImpl, password, allCredentials);
 
-            return b;
+            return isCorrect;
         }
         public bool IsCorrectPassword(SecureString password) {
             if (password == null) {
                 throw new ArgumentNullException("password");
             }
-            bool b;
+            bool isCorrect;
             using (TracerM.GetInstance())
-                b = _commonMethod.Method(IsCorrectPasswordImpl, password, false);
+                isCorrect = _commonMethod.Method(IsCorrectPasswordImpl, password, false);
 
-            return b;
+            return isCorrect;
         }
 
         public void CheckIsCorrectPassword(SecureString password, bool allCredentials) {
@@ -289,11 +289,11 @@ namespace Aldetix.AuskeyManager.KeyStore {
             if (alias == null) {
                 throw new ArgumentNullException("alias");
             }
-            AldetixCredential b;
+            AldetixCredential credential;
             using (TracerM.GetInstance())
-                b = _commonMethod.Method(GetCredentialImpl, alias);
+                credential = _commonMethod.Method(GetCredentialImpl, alias);
 
-            return b;
+            return credential;
         }
 
         /// <summary>
@@ -418,11 +418,11 @@ namespace Aldetix.AuskeyManager.KeyStore {
                 throw new ArgumentNullException("password");
             if (cr == null)
                 throw new ArgumentNullException("cr");
-            AldetixCredential b;
+            AldetixCredential added;
             using (TracerM.GetInstance())
-                b = _commonMethod.Method(AddImpl, password, cr, crPassword, replaceIfFound);
+                added = _commonMethod.Method(AddImpl, password, cr, crPassword, replaceIfFound);
 
-            return b;
+            return added;
         }
 
         public void Save(Stream stream) {

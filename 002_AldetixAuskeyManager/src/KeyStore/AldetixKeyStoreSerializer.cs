@@ -81,12 +81,12 @@ namespace Aldetix.AuskeyManager.KeyStore {
                     cscc.id = attr["id"].Value;
                     cscc.credentialType = attr["credentialType"].Value;
                     cscc.integrityValue = Convert.FromBase64String(attr["integrityValue"].Value);
-                    XmlAttribute xacs = attr["credentialSalt"];
-                    string credentialSalt = xacs != null ? xacs.Value : null;
+                    XmlAttribute credentialSaltAttribute = attr["credentialSalt"];
+                    string credentialSalt = credentialSaltAttribute != null ? credentialSaltAttribute.Value : null;
                     // When a credential has no salt of its own, the store salt is used for both
                     // its key and its integrity HMAC.
                     cscc.credentialSalt = !string.IsNullOrEmpty(credentialSalt) 
-                        ? (cscc.credentialSalt = Convert.FromBase64String(credentialSalt))
+                        ? Convert.FromBase64String(credentialSalt)
                         : Properties.KeyStoreSalt();
 
                     cscc.name1 = GetXmlValue(cr, "ak:name1");
@@ -148,7 +148,7 @@ namespace Aldetix.AuskeyManager.KeyStore {
 
         private CredentialRequestParameters CreateCredentialRequestParameters(
              credentialStoreCredentialsCredential cscc) {
-            var credentialRequestParameters = new CredentialRequestParameters(
+            return new CredentialRequestParameters(
                 new P7C(cscc.publicCertificate),
                 new P8(cscc.protectedPrivateKey, cscc.credentialSalt),
                 cscc.notBefore,
@@ -158,27 +158,26 @@ namespace Aldetix.AuskeyManager.KeyStore {
                 cscc.sha1fingerprint,
                 cscc.integrityValue,
                 cscc.creationDate);
-            return credentialRequestParameters;
         }
 
         private AldetixCredential GenerateAldetixCredential(credentialStoreCredentialsCredential cscc) {
-            bool computedIntegrityValue = IsIntegrityValueValid(cscc);
+            bool isIntegrityValid = IsIntegrityValueValid(cscc);
             // A bad HMAC is tolerated only when integrity checking is switched off. The result is
             // still recorded on the credential.
-            if (!Properties.IsIgnoringIntegrityValue && !computedIntegrityValue) {
+            if (!Properties.IsIgnoringIntegrityValue && !isIntegrityValid) {
                 throw new InvalidIntegrityValueException(cscc.id);
             }
             switch (cscc.credentialType) {
                 case "U": {
                     AldetixUserCredential aldetixUserCredential = new AldetixUserCredential(cscc.credentialType, cscc.id,
                         cscc.abn, cscc.name1, cscc.name2, cscc.personId, CreateCredentialRequestParameters(cscc),Properties);
-                    aldetixUserCredential.IsIntegrityValid(computedIntegrityValue);
+                    aldetixUserCredential.IsIntegrityValid(isIntegrityValid);
                     return aldetixUserCredential;
                 }
                 case "D": {
                     AldetixDeviceCredential aldetixDeviceCredential = new AldetixDeviceCredential(cscc.credentialType, cscc.id, cscc.abn,
                         cscc.name1, CreateCredentialRequestParameters(cscc), Properties);
-                    aldetixDeviceCredential.IsIntegrityValid(computedIntegrityValue);
+                    aldetixDeviceCredential.IsIntegrityValid(isIntegrityValid);
                     return aldetixDeviceCredential;
                 }
                 default:

@@ -35,21 +35,18 @@ namespace Aldetix.AuskeyManager.KeyStore
         /// </summary>
         internal override CredentialRequestParameters GenerateRequestParameters(PwdKdf password)
         {
-            CredentialRequestParameters requestParameters = RequestOperations.GenerateUserRequest(
-                GivenNames, FamilyName, Abn, PersonId, password);
-            return requestParameters;
+            return RequestOperations.GenerateUserRequest(GivenNames, FamilyName, Abn, PersonId, password);
         }
 
         /// <summary>
         /// Makes a new credential with the same certificate, its own copy of the key, dates, legal
-        /// name and fingerprint, under the properties of the keystore it goes into. The eighth
-        /// request parameter is always null in the copy, and the original CreationDate is kept.
+        /// name and fingerprint, under the properties of the keystore it goes into. The copy starts
+        /// without an integrity value, and the original CreationDate is kept.
         /// </summary>
         internal override AldetixCredential Copy(AldetixProperties properties)
         {
             CredentialRequestParameters param = new CredentialRequestParameters(P7C, new P8(P8.ByteArray, P8.Salt), NotBefore, NotAfter, LegalName, SerialNumber, Sha1Fingerprint, null, CreationDate);
-            AldetixCredential copy = new AldetixUserCredential(CredentialType, Id, Abn, GivenNames, FamilyName, PersonId, param, properties);
-            return copy;
+            return new AldetixUserCredential(CredentialType, Id, Abn, GivenNames, FamilyName, PersonId, param, properties);
         }
 
         /// <summary>
@@ -59,13 +56,12 @@ namespace Aldetix.AuskeyManager.KeyStore
         internal override AldetixCredential CopyWith(CredentialRequestParameters credentialParameters)
         {
             // An empty or null LegalName in the new parameters keeps the current legal name rather
-            // than blanking it. As in Copy, the eighth request parameter is always null.
+            // than blanking it. As in Copy, the integrity value is left null.
             CredentialRequestParameters param = new CredentialRequestParameters(credentialParameters.PublicCertificate, credentialParameters.ProtectedPrivateKey, credentialParameters.NotBefore,
                 credentialParameters.NotAfter, string.IsNullOrEmpty(credentialParameters.LegalName) ? LegalName : credentialParameters.LegalName, credentialParameters.SerialNumber,
                 credentialParameters.Sha1Fingerprint, null, credentialParameters.CreationDate);
 
-            AldetixCredential copy = new AldetixUserCredential(CredentialType, Id, Abn, GivenNames, FamilyName, PersonId, param, Properties);
-            return copy;
+            return new AldetixUserCredential(CredentialType, Id, Abn, GivenNames, FamilyName, PersonId, param, Properties);
         }
     
         /// <summary>
@@ -74,12 +70,10 @@ namespace Aldetix.AuskeyManager.KeyStore
         /// </summary>
         public override string ToString()
         {
-            string result = base.ToString()
-                          + "GivenNames=" + GivenNames + Seperator
-                          + "FamilyName=" + FamilyName + Seperator
-                          + "PersonId=" + PersonId + Seperator;
-            
-            return result;
+            return base.ToString()
+                   + "GivenNames=" + GivenNames + Seperator
+                   + "FamilyName=" + FamilyName + Seperator
+                   + "PersonId=" + PersonId + Seperator;
         }
     }
 }
