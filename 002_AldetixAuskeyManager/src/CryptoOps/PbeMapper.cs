@@ -11,13 +11,13 @@ namespace Aldetix.AuskeyManager.CryptoOps
     /// </summary>
     internal class PbeMapper
     {
-        private static readonly IDictionary<string, int> PbeP1D;
-        private static readonly IDictionary<string, int> PbeP2D;
-        private static readonly IDictionary<int, DerObjectIdentifier> PbeOid1;
-        private static readonly IDictionary<int, DerObjectIdentifier> PbeOid2;
+        private static readonly IDictionary<string, int> PrfValues;
+        private static readonly IDictionary<string, int> EncValues;
+        private static readonly IDictionary<int, DerObjectIdentifier> PrfOids;
+        private static readonly IDictionary<int, DerObjectIdentifier> EncOids;
 
-        private int _pbeP1;
-        private int _pbeP2;
+        private int _prf;
+        private int _enc;
 
         private const int CredentialIterationCountLegacy = 1024;
         private const int CredentialIterationCount = 1024;
@@ -26,75 +26,71 @@ namespace Aldetix.AuskeyManager.CryptoOps
         {
             get
             {
-                string s = (_pbeP1 == 0 ? "" : string.Concat(_pbeP1)) + (_pbeP2 == 0 ? "" : string.Concat("/", _pbeP2));
-                return s;
+                return (_prf == 0 ? "" : string.Concat(_prf)) + (_enc == 0 ? "" : string.Concat("/", _enc));
             }
             private set
             {
-                string s2 = "";
-                string s1 = (value ?? "");
-                if (s1.Contains("/"))
+                string enc = "";
+                string prf = (value ?? "");
+                if (prf.Contains("/"))
                 {
-                    var xx = s1.Split(new[] { '/' });
-                    s1 = xx[0];
-                    s2 = xx[1];
+                    var parts = prf.Split(new[] { '/' });
+                    prf = parts[0];
+                    enc = parts[1];
                 }
-                int p1 = GetPbeV(PbeP1D, s1);
-                int p2 = GetPbeV(PbeP2D, s2);
-                _pbeP1 = p1;
-                _pbeP2 = p2;
+                _prf = GetPbeValue(PrfValues, prf);
+                _enc = GetPbeValue(EncValues, enc);
 
                 // A PRF without an encryption algorithm defaults to 3DES.
-                if (_pbeP1 > 0 && _pbeP2 == 0)
+                if (_prf > 0 && _enc == 0)
                 {
-                    _pbeP2 = 3;
+                    _enc = 3;
                 }
             }
         }
 
         static PbeMapper()
         {
-            PbeP1D = new Dictionary<string, int>();
-            PbeP2D = new Dictionary<string, int>();
-            PbeOid1 = new Dictionary<int, DerObjectIdentifier>();
-            PbeOid2 = new Dictionary<int, DerObjectIdentifier>();
+            PrfValues = new Dictionary<string, int>();
+            EncValues = new Dictionary<string, int>();
+            PrfOids = new Dictionary<int, DerObjectIdentifier>();
+            EncOids = new Dictionary<int, DerObjectIdentifier>();
 
             /* prf */
-            PbeP1D[""] =
-                PbeP1D[PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc.Id] = 0;
-            PbeP1D["1"] = PbeP1D["sha1"] = PbeP1D[PkcsObjectIdentifiers.IdHmacWithSha1.Id] = 1;
-            PbeP1D["224"] = PbeP1D["sha224"] = PbeP1D[PkcsObjectIdentifiers.IdHmacWithSha224.Id] = 224;
-            PbeP1D["256"] = PbeP1D["sha256"] = PbeP1D[PkcsObjectIdentifiers.IdHmacWithSha256.Id] = 256;
-            PbeP1D["384"] = PbeP1D["sha384"] = PbeP1D[PkcsObjectIdentifiers.IdHmacWithSha384.Id] = 384;
-            PbeP1D["512"] = PbeP1D["sha512"] = PbeP1D[PkcsObjectIdentifiers.IdHmacWithSha512.Id] = 512;
+            PrfValues[""] =
+                PrfValues[PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc.Id] = 0;
+            PrfValues["1"] = PrfValues["sha1"] = PrfValues[PkcsObjectIdentifiers.IdHmacWithSha1.Id] = 1;
+            PrfValues["224"] = PrfValues["sha224"] = PrfValues[PkcsObjectIdentifiers.IdHmacWithSha224.Id] = 224;
+            PrfValues["256"] = PrfValues["sha256"] = PrfValues[PkcsObjectIdentifiers.IdHmacWithSha256.Id] = 256;
+            PrfValues["384"] = PrfValues["sha384"] = PrfValues[PkcsObjectIdentifiers.IdHmacWithSha384.Id] = 384;
+            PrfValues["512"] = PrfValues["sha512"] = PrfValues[PkcsObjectIdentifiers.IdHmacWithSha512.Id] = 512;
 
             /* enc */
-            PbeP2D[""] = 0;
-            PbeP2D["3"] = PbeP2D["3des"] = PbeP2D[PkcsObjectIdentifiers.DesEde3Cbc.Id] = 3;
-            PbeP2D["128"] = PbeP2D["aes128"] = PbeP2D[NistObjectIdentifiers.IdAes128Cbc.Id] = 128;
-            PbeP2D["192"] = PbeP2D["aes192"] = PbeP2D[NistObjectIdentifiers.IdAes192Cbc.Id] = 192;
-            PbeP2D["256"] = PbeP2D["aes256"] = PbeP2D[NistObjectIdentifiers.IdAes256Cbc.Id] = 256;
+            EncValues[""] = 0;
+            EncValues["3"] = EncValues["3des"] = EncValues[PkcsObjectIdentifiers.DesEde3Cbc.Id] = 3;
+            EncValues["128"] = EncValues["aes128"] = EncValues[NistObjectIdentifiers.IdAes128Cbc.Id] = 128;
+            EncValues["192"] = EncValues["aes192"] = EncValues[NistObjectIdentifiers.IdAes192Cbc.Id] = 192;
+            EncValues["256"] = EncValues["aes256"] = EncValues[NistObjectIdentifiers.IdAes256Cbc.Id] = 256;
 
             /* prf */
-            PbeOid1[0] = PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc;
-            PbeOid1[1] = PkcsObjectIdentifiers.IdHmacWithSha1;
-            PbeOid1[224] = PkcsObjectIdentifiers.IdHmacWithSha224;
-            PbeOid1[256] = PkcsObjectIdentifiers.IdHmacWithSha256;
-            PbeOid1[384] = PkcsObjectIdentifiers.IdHmacWithSha384;
-            PbeOid1[512] = PkcsObjectIdentifiers.IdHmacWithSha512;
+            PrfOids[0] = PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc;
+            PrfOids[1] = PkcsObjectIdentifiers.IdHmacWithSha1;
+            PrfOids[224] = PkcsObjectIdentifiers.IdHmacWithSha224;
+            PrfOids[256] = PkcsObjectIdentifiers.IdHmacWithSha256;
+            PrfOids[384] = PkcsObjectIdentifiers.IdHmacWithSha384;
+            PrfOids[512] = PkcsObjectIdentifiers.IdHmacWithSha512;
 
             /* enc */
-            PbeOid2[0] = null;
-            PbeOid2[3] = PkcsObjectIdentifiers.DesEde3Cbc;
-            PbeOid2[128] = NistObjectIdentifiers.IdAes128Cbc;
-            PbeOid2[192] = NistObjectIdentifiers.IdAes192Cbc;
-            PbeOid2[256] = NistObjectIdentifiers.IdAes256Cbc;
+            EncOids[0] = null;
+            EncOids[3] = PkcsObjectIdentifiers.DesEde3Cbc;
+            EncOids[128] = NistObjectIdentifiers.IdAes128Cbc;
+            EncOids[192] = NistObjectIdentifiers.IdAes192Cbc;
+            EncOids[256] = NistObjectIdentifiers.IdAes256Cbc;
         }
 
-        private int GetPbeV(IDictionary<string, int> d, string k)
+        private int GetPbeValue(IDictionary<string, int> values, string name)
         {
-            int val = !string.IsNullOrEmpty(k) && d.ContainsKey(k) ? d[k] : 0;
-            return val;
+            return !string.IsNullOrEmpty(name) && values.ContainsKey(name) ? values[name] : 0;
         }
 
         /// <summary>
@@ -110,8 +106,7 @@ namespace Aldetix.AuskeyManager.CryptoOps
         /// </summary>
         public DerObjectIdentifier PrfDerId()
         {
-            DerObjectIdentifier d = PbeOid1[_pbeP1];
-            return d;
+            return PrfOids[_prf];
         }
 
         /// <summary>
@@ -119,8 +114,7 @@ namespace Aldetix.AuskeyManager.CryptoOps
         /// </summary>
         public DerObjectIdentifier EncDerId()
         {
-            DerObjectIdentifier d = PbeOid2[_pbeP2];
-            return d;
+            return EncOids[_enc];
         }
 
         /// <summary>
@@ -128,15 +122,14 @@ namespace Aldetix.AuskeyManager.CryptoOps
         /// </summary>
         public byte[] GenerateIv()
         {
-            int e = _pbeP2;
             byte[] iv;
-            if (e <= 128)
+            if (_enc <= 128)
             {
-                if (e == 3)
+                if (_enc == 3)
                 {
                     iv = Util.GenerateIv(8);
                 }
-                else if (e == 128)
+                else if (_enc == 128)
                 {
                     iv = Util.GenerateIv(16);
                 }
@@ -145,7 +138,7 @@ namespace Aldetix.AuskeyManager.CryptoOps
                     iv = null; // That is, non-encrypted PKCS#8 or PKCS#7.
                 }
             }
-            else if (e == 192 || e == 256)
+            else if (_enc == 192 || _enc == 256)
             {
                 iv = Util.GenerateIv(16);
             }
