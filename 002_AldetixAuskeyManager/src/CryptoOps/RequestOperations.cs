@@ -36,12 +36,10 @@ namespace Aldetix.AuskeyManager.CryptoOps
 
             rsaKeyPairGenerator.Init(keyGenerationParameters);
 
-            var keyPair = rsaKeyPairGenerator.GenerateKeyPair();
-
-            return keyPair;
+            return rsaKeyPairGenerator.GenerateKeyPair();
         }
 
-        private static X509Name GenerateX509Principle(string abn, string givenNames, string familyName, string personID)
+        private static X509Name GenerateX509Principal(string abn, string givenNames, string familyName, string personID)
         {
             IDictionary attrs = new Hashtable();
             // Trim removes the stray space when either name part is empty, for example "" and
@@ -53,25 +51,19 @@ namespace Aldetix.AuskeyManager.CryptoOps
 
             // The ordering list fixes the order of the subject's attributes; the Hashtable alone
             // has no defined order.
-            var x509Principle = new X509Name(new ArrayList { X509Name.CN, X509Name.DnQualifier, X509Name.O, X509Name.C }, attrs);
-
-            return x509Principle;
-
+            return new X509Name(new ArrayList { X509Name.CN, X509Name.DnQualifier, X509Name.O, X509Name.C }, attrs);
         }
         /// <summary>
         /// Device subjects carry no dnQualifier; only the device name, business number and country.
         /// </summary>
-        private static X509Name GenerateX509Principle(string abn, string deviceName)
+        private static X509Name GenerateX509Principal(string abn, string deviceName)
         {
             IDictionary attrs = new Hashtable();
             attrs.Add(X509Name.CN, deviceName);
             attrs.Add(X509Name.O, abn);
             attrs.Add(X509Name.C, "AU");
 
-            var x509Principle = new X509Name(new ArrayList { X509Name.CN,  X509Name.O, X509Name.C }, attrs);
-
-            return x509Principle;
-
+            return new X509Name(new ArrayList { X509Name.CN,  X509Name.O, X509Name.C }, attrs);
         }
 
         private static X509Extension GenerateX509Extension(string abn)
@@ -83,9 +75,7 @@ namespace Aldetix.AuskeyManager.CryptoOps
 
             // The extension is marked non-critical, so a relying party that does not recognise the
             // identifier may ignore it.
-            var abnExtension = new X509Extension(false, octets);
-            return abnExtension;
-
+            return new X509Extension(false, octets);
         }
 
         private static string ExtractX509Extension(X509Extension x509Extension)
@@ -94,9 +84,7 @@ namespace Aldetix.AuskeyManager.CryptoOps
 
             var extASN = Asn1Object.FromByteArray(extOctets.GetOctets());
 
-            var extData = extASN.ToString();
-
-            return extData;
+            return extASN.ToString();
         }
 
         private static DerSet GenerateDerSet(string abn)
@@ -105,16 +93,15 @@ namespace Aldetix.AuskeyManager.CryptoOps
             // request, alongside the subject's organisation field.
             X509Extensions extensions = new X509Extensions(new ArrayList() {new DerObjectIdentifier("1.2.36.1.333.1")} , new ArrayList() {GenerateX509Extension(abn)});
             
-            DerSet SubAsn1 = new DerSet(extensions);
+            DerSet extensionSet = new DerSet(extensions);
 
             // Wrapping the extensions as a PKCS#9 extensionRequest attribute is how a PKCS#10
             // request asks the issuer to copy them into the certificate.
-            AttributePkcs attrPkcs9 = new AttributePkcs(PkcsObjectIdentifiers.Pkcs9AtExtensionRequest, SubAsn1);
-            DerSet attributes = new DerSet(attrPkcs9);
-            return attributes;
+            AttributePkcs attrPkcs9 = new AttributePkcs(PkcsObjectIdentifiers.Pkcs9AtExtensionRequest, extensionSet);
+            return new DerSet(attrPkcs9);
         }
 
-        private static CredentialRequestParameters GenerateRequest(X509Name x509Principle, string abn, PwdKdf password)
+        private static CredentialRequestParameters GenerateRequest(X509Name x509Principal, string abn, PwdKdf password)
         {
             var keyPair = GenerateKeys();
 
@@ -123,9 +110,7 @@ namespace Aldetix.AuskeyManager.CryptoOps
             var sigFac = new Asn1SignatureFactory("SHA1withRSA", keyPair.Private);
 
             // Create P10 certification request
-            Pkcs10CertificationRequest kpGen = new Pkcs10CertificationRequest(sigFac, x509Principle, keyPair.Public, attributes, keyPair.Private);
-
-
+            Pkcs10CertificationRequest certificationRequest = new Pkcs10CertificationRequest(sigFac, x509Principal, keyPair.Public, attributes, keyPair.Private);
 
             // A fresh salt is made for each request and stored beside the encrypted key, because
             // decryption needs the same salt.
@@ -133,46 +118,35 @@ namespace Aldetix.AuskeyManager.CryptoOps
 
             var currentProtectedPrivateKey = SecurePasswordOperations.EncryptPrivateKey(keyPair.Private, password, salt);
 
-            var credentialRequest = new CredentialRequestParameters(kpGen, new P8(Util.ConvertToP8(currentProtectedPrivateKey), salt));
-            return credentialRequest;
+            return new CredentialRequestParameters(certificationRequest, new P8(Util.ConvertToP8(currentProtectedPrivateKey), salt));
         }
         public static CredentialRequestParameters GenerateUserRequest(string givenNames, string familyName,
             string abn, string personID, PwdKdf password)
         {
-            var x509Principle = GenerateX509Principle(abn, givenNames, familyName, personID);
+            var x509Principal = GenerateX509Principal(abn, givenNames, familyName, personID);
 
-            var credentialRequest = GenerateRequest(x509Principle, abn, password);
-
-            return credentialRequest;
+            return GenerateRequest(x509Principal, abn, password);
         }
         public static CredentialRequestParameters GenerateDeviceRequest(string deviceName, string abn, 
             PwdKdf password)
         {
-            var x509Principle = GenerateX509Principle(abn, deviceName);
+            var x509Principal = GenerateX509Principal(abn, deviceName);
 
-            var credentialRequest = GenerateRequest(x509Principle, abn, password);
-
-            return credentialRequest;
+            return GenerateRequest(x509Principal, abn, password);
         }
 
         private static AsymmetricKeyParameter GetKey(EncryptedPrivateKeyInfo currentProtectedPrivateKey, PwdKdf password)
         {
-            var key = SecurePasswordOperations.DecryptPrivateKey(currentProtectedPrivateKey, password);
-
-            return key;
+            return SecurePasswordOperations.DecryptPrivateKey(currentProtectedPrivateKey, password);
         }
 
-        public static X509Certificate GetPrincipleCert(X509Certificate2Collection currentCertificates)
+        public static X509Certificate GetPrincipalCert(X509Certificate2Collection currentCertificates)
         {
-          
             var certParser = new X509CertificateParser();
-            
+
             // Element zero is taken as the signing certificate; an empty collection throws here,
             // and the collection's order decides which certificate signs.
-            var certPrinciple = certParser.ReadCertificate(currentCertificates[0].GetRawCertData());
-           
-
-            return certPrinciple;
+            return certParser.ReadCertificate(currentCertificates[0].GetRawCertData());
         }
 
         private static IX509Store GetX509Store(X509Certificate2Collection currentCertificates)
@@ -182,24 +156,19 @@ namespace Aldetix.AuskeyManager.CryptoOps
             foreach (X509Certificate2 cert in currentCertificates)
             {
                 var certParser = new X509CertificateParser();
-                var x509Store = certParser.ReadCertificate(cert.GetRawCertData());
-              x509List.Add(x509Store);
+                var x509Cert = certParser.ReadCertificate(cert.GetRawCertData());
+                x509List.Add(x509Cert);
             }
 
-            var x509Certs = X509StoreFactory.Create("Certificate/Collection", new X509CollectionStoreParameters(x509List));
-
-            return x509Certs;
+            return X509StoreFactory.Create("Certificate/Collection", new X509CollectionStoreParameters(x509List));
         }
 
         public static byte[] GenerateCmsb64Request(CredentialRequestParameters credentialRequest, X509Certificate2Collection currentCertificates,
             P8 currentProtectedPrivateKey, PwdKdf password)
         {
-            
-            var certPrinciple = GetPrincipleCert(currentCertificates);
+            var certPrincipal = GetPrincipalCert(currentCertificates);
 
             var x509Certs = GetX509Store(currentCertificates);
-
-            
 
             // The stored key must be the private half of the first certificate's key pair, since
             // it signs under that certificate's identity as the signer.
@@ -208,53 +177,43 @@ namespace Aldetix.AuskeyManager.CryptoOps
             // Create CMS
             CmsProcessable msg = new CmsProcessableByteArray(credentialRequest.Pkcs10CertRequest.GetDerEncoded());
 
-            
-            CmsSignedDataGenerator sgen = new CmsSignedDataGenerator();
+            CmsSignedDataGenerator signedDataGenerator = new CmsSignedDataGenerator();
 
-           
-            sgen.AddSigner(key, certPrinciple, CmsSignedDataGenerator.DigestSha256);
-          
+            signedDataGenerator.AddSigner(key, certPrincipal, CmsSignedDataGenerator.DigestSha256);
+
             // Every certificate in the collection is attached so a receiver can build the chain
             // from the signer upward.
-            sgen.AddCertificates(x509Certs);
-            
+            signedDataGenerator.AddCertificates(x509Certs);
 
             // Passing true encapsulates the request inside the signed data instead of producing a
             // detached signature.
-            CmsSignedData signedData = sgen.Generate(msg, true);
-
+            CmsSignedData signedData = signedDataGenerator.Generate(msg, true);
 
             var cms = signedData.GetEncoded();
-           var  cmsb64 = Base64.Encode(cms);
-
-            return cmsb64;
-
+            return Base64.Encode(cms);
         }
 
         private static X509Certificate FindCert(IX509Store x509Certs, X509CertStoreSelector selector)
         {
-            ICollection j = x509Certs.GetMatches(selector);
+            ICollection matches = x509Certs.GetMatches(selector);
 
-            var encc = j.GetEnumerator();
+            var enumerator = matches.GetEnumerator();
             // The result of MoveNext is not checked, so with no match reading Current throws.
-            encc.MoveNext();
-            var p = (X509Certificate)encc.Current;
-            return p;
+            enumerator.MoveNext();
+            return (X509Certificate)enumerator.Current;
         }
         private static bool VerifyCMSSignatures(CmsSignedData sd, IX509Store x509Certs)
         {
             SignerInformationStore signers = sd.GetSignerInfos();
-            ICollection c = signers.GetSigners();
-            foreach (SignerInformation signer in c)
+            ICollection signerCollection = signers.GetSigners();
+            foreach (SignerInformation signer in signerCollection)
             {
-
                 // The first certificate matching each signer's identifier is used; if none
                 // matches, Current throws instead of returning false.
                 ICollection certCollection = x509Certs.GetMatches(signer.SignerID);
                 IEnumerator certEnumerator = certCollection.GetEnumerator();
                 certEnumerator.MoveNext();
                 X509Certificate cert = (X509Certificate)certEnumerator.Current;
-
 
                 // verify returns a boolean
                 if (!signer.Verify(cert))
@@ -268,11 +227,7 @@ namespace Aldetix.AuskeyManager.CryptoOps
 
         public static byte[] GenerateP7cb64(byte[] cmsb64)
         {
-           
             return cmsb64;
         }
-
-
-
     }
 }
