@@ -89,11 +89,10 @@ namespace Aldetix.AuskeyManager.CryptoOps
         /// </summary>
         public override string ToString()
         {
-            string s = "Salt=" + (ProtectedPrivateKey == null ? null : ProtectedPrivateKey.Salt) + Seperator + "LegalName=" + LegalName + Seperator +
+            return "Salt=" + (ProtectedPrivateKey == null ? null : ProtectedPrivateKey.Salt) + Seperator + "LegalName=" + LegalName + Seperator +
                        "NotBefore=" + NotBefore + Seperator + "NotAfter=" + NotAfter + Seperator +
                        "SerialNumber=" + SerialNumber + Seperator +
                        "CreationDate=" + CreationDate + Seperator;
-            return s;
         }
 
         /// <summary>

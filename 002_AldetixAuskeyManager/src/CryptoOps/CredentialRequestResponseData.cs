@@ -93,11 +93,11 @@ namespace Aldetix.AuskeyManager.CryptoOps
             val = GetReValue(XmlP7C);
             if (val == null) return false;
             P7CSignedData = new P7C(Util.Base64Decode(Encoding.ASCII.GetBytes(val)));
-            X509Certificate2 x = P7CSignedData.CertificateCollection[0];
-            NotBefore = x.NotBefore;
-            NotAfter = x.NotAfter;
+            X509Certificate2 certificate = P7CSignedData.CertificateCollection[0];
+            NotBefore = certificate.NotBefore;
+            NotAfter = certificate.NotAfter;
             SerialNumber =
-                BigInteger.Parse("0" + x.SerialNumber, NumberStyles.HexNumber, CultureInfo.InvariantCulture).ToString(
+                BigInteger.Parse("0" + certificate.SerialNumber, NumberStyles.HexNumber, CultureInfo.InvariantCulture).ToString(
                     CultureInfo.InvariantCulture);
             return true;
         }
@@ -117,13 +117,12 @@ namespace Aldetix.AuskeyManager.CryptoOps
 
         public override string ToString()
         {
-            string s = "ErrorId=" + ErrorId + Seperator + "ErrorMessage=" + ErrorMessage + Seperator +
+            return "ErrorId=" + ErrorId + Seperator + "ErrorMessage=" + ErrorMessage + Seperator +
                        "Id=" + Id + Seperator + "PbeMode=" + Pbe + Seperator +
                        "LegalName=" + LegalName + Seperator + "Alias=" + Alias + Seperator +
                        "NotBefore=" + NotBefore + Seperator + "NotAfter=" + NotAfter + Seperator +
                        "Sha1Fingerprint=" + (Sha1Fingerprint == null ? null : Hex.ToHexString(Sha1Fingerprint)) + Seperator +
                        "SerialNumber=" + SerialNumber + Seperator;
-            return s;
         }
     }
 }

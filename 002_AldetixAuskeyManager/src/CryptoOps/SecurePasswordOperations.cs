@@ -164,12 +164,12 @@ namespace Aldetix.AuskeyManager.CryptoOps
                 pbkdf2Params.GetSalt(), pbkdf2Params.IterationCount.IntValue);
             var secureKeyParameters = gen.GenerateDerivedParameters(pbeS2Parameters.EncryptionScheme.ObjectID.Id,
                 keyLength);
-            ICipherParameters decryptryptionKey = new ParametersWithIV(secureKeyParameters, iv);
+            ICipherParameters cipherKey = new ParametersWithIV(secureKeyParameters, iv);
             // With CBC and padding, a wrong password usually shows up as a padding failure in
             // DoFinal, which is what DecryptPrivateKey turns into IncorrectPasswordException.
             var cipher = new PaddedBufferedBlockCipher(new CbcBlockCipher(Util.EncEngine(
                 pbeS2Parameters.EncryptionScheme.ObjectID)));
-            cipher.Init(forEncryption, decryptryptionKey);
+            cipher.Init(forEncryption, cipherKey);
             return cipher;
         }
 
@@ -194,9 +194,8 @@ namespace Aldetix.AuskeyManager.CryptoOps
             // the stored parameters always match how the data was encrypted.
             var cipher = GetPbe2EncryptionDecryptionCipher(true, pbeS2Parameters, passPhrase);
             var keyBytes = cipher.DoFinal(keyInfo.GetEncoded());
-            var encryptedInfo = new EncryptedPrivateKeyInfo(
+            return new EncryptedPrivateKeyInfo(
                 new AlgorithmIdentifier(algOid, pbeS2Parameters), keyBytes);
-            return encryptedInfo;
         }
 
         private static EncryptedPrivateKeyInfo CreateEncryptedPrivateKeyInfo(
@@ -207,7 +206,7 @@ namespace Aldetix.AuskeyManager.CryptoOps
         {
             // Anything that is not PBES2 is encrypted with the PKCS#12 SHA/3-key Triple DES
             // scheme, reusing the same salt and iteration count.
-            var ep8info = password.IsPbe2()
+            return password.IsPbe2()
                 ? CreateEncryptedPrivateKeyInfo_Pbes2(
                     PkcsObjectIdentifiers.IdPbeS2, password.Pbe.PrfDerId(), password.Pbe.EncDerId(),
                     password.Pbe.GenerateIv(),
@@ -216,7 +215,6 @@ namespace Aldetix.AuskeyManager.CryptoOps
                 : EncryptedPrivateKeyInfoFactory.CreateEncryptedPrivateKeyInfo(
                     PkcsObjectIdentifiers.PbeWithShaAnd3KeyTripleDesCbc.Id,
                     passPhrase, salt, password.Pbe.IterationCount(), p8Info);
-            return ep8info;
         }
 
         private static PrivateKeyInfo CreatePrivateKeyInfo_Pbes2(
@@ -228,8 +226,7 @@ namespace Aldetix.AuskeyManager.CryptoOps
             var pbeS2Parameters = PbeS2Parameters.GetInstance(ep8Info.EncryptionAlgorithm.Parameters.ToAsn1Object());
             var cipher = GetPbe2EncryptionDecryptionCipher(false, pbeS2Parameters, passPhrase);
             var keyBytes = cipher.DoFinal(ep8Info.GetEncryptedData());
-            var p8Info = PrivateKeyInfo.GetInstance(keyBytes);
-            return p8Info;
+            return PrivateKeyInfo.GetInstance(keyBytes);
         }
 
         private static PrivateKeyInfo CreatePrivateKeyInfo(
@@ -239,10 +236,9 @@ namespace Aldetix.AuskeyManager.CryptoOps
         {
             // The scheme is chosen by inspecting the encrypted key, so keys written with either
             // scheme can be read.
-            var p8Info = password.IsPbe2(ep8Info)
+            return password.IsPbe2(ep8Info)
                 ? CreatePrivateKeyInfo_Pbes2(passPhrase, ep8Info)
                 : PrivateKeyInfoFactory.CreatePrivateKeyInfo(passPhrase, ep8Info);
-            return p8Info;
         }
 
         public static EncryptedPrivateKeyInfo EncryptPrivateKey(

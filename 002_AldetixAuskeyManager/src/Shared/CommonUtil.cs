@@ -75,8 +75,7 @@ namespace Aldetix.AuskeyManager.Shared
             // prefixes to keep trace lines short.
             methodName = Regex.Replace(methodName, @"\(.*?\)", "(" + parms + ")");
             methodName = Regex.Replace(methodName, @"au\.gov\.aldetix\.auth\.", "");
-            string name = Regex.Replace(methodName, @"Aldetix\.AuskeyManager\.", "");
-            return name;
+            return Regex.Replace(methodName, @"Aldetix\.AuskeyManager\.", "");
         }
 
         /// <summary>
