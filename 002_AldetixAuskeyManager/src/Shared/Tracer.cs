@@ -12,7 +12,7 @@ namespace Aldetix.AuskeyManager.Shared
     {
         private static readonly ILog _log = LogManager.GetCurrentClassLogger();
 
-        private const string _IndexText = "";
+        private const string _IndentBaseText = "";
         private const string _EntryPrefix = "+";
         private const string _ExitPrefix = "-";
         private const int _IndentFactor = 3;
@@ -59,7 +59,7 @@ namespace Aldetix.AuskeyManager.Shared
         {
             // Pads with three spaces per level, so level 2 gives six spaces. When indenting is
             // disabled the width is 0.
-            get { return _IndexText.PadRight(IndentLevel* _IndentFactor); }
+            get { return _IndentBaseText.PadRight(IndentLevel* _IndentFactor); }
         }
 
         public Tracer(string text, string inText, string outText)
